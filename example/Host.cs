@@ -92,6 +92,7 @@ public static class Host
         sw.transform.position = at;
         sw.PropParent = new GameObject("Fridge");
         sw.PropParent.transform.SetParent(sw.transform);
+        sw.PropParent.transform.localPosition = Vector3.zero;
         sw.PropParent.AddComponent<Collider>().center = new Vector3(0, 0.5f, 0);
         Volume(at, type, sw.transform);
         return sw;

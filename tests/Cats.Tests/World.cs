@@ -64,9 +64,20 @@ public static class World
         RunManager.instance.levelCurrent = Host.Menu;
         CatsPlugin.ControlledSpawning.Value = false;
         CatsPlugin.SpawnCount.Value = 3;
+        SetWeights(100, 60, 20, 50);
         Now = new DateTime(2026, 6, 15);
         UnityEngine.Random.InitState(7);
     }
+
+    public static void SetWeights(int common, int uncommon, int rare, int custom)
+    {
+        CatsPlugin.CommonWeight.Value = common;
+        CatsPlugin.UncommonWeight.Value = uncommon;
+        CatsPlugin.RareWeight.Value = rare;
+        CatsPlugin.CustomWeight.Value = custom;
+    }
+
+    public static CatRarity[] Cats() => UnityEngine.Object.FindObjectsOfType<CatRarity>();
 
     public static Level NewLevel(string name = "Level - Manor") => Host.Level(name, Host.Preset);
 
