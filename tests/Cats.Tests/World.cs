@@ -23,6 +23,7 @@ public static class World
 
     static World()
     {
+        if (Directory.Exists(Application.persistentDataPath)) Directory.Delete(Application.persistentDataPath, true);
         Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath));
         File.WriteAllText(ConfigPath, "[Controlled Spawning]\nCommon Weight = 500\n[Bananip]\nJolt Interval = 2\n[Cat Names]\nCalico = Tom, ,Kit\nTuxedo = Tuxy\n");
         new Harmony("tests.clock").Patch(AccessTools.PropertyGetter(typeof(DateTime), nameof(DateTime.Now)),
@@ -61,12 +62,22 @@ public static class World
         EnemyDirector.instance.investigations.Clear();
         GameDirector.instance.PlayerList.Clear();
         ItemManager.instance.spawnedItems.Clear();
+        ItemAttributes.iconCache.Clear();
+        NextLevel();
+        NextLevel();
         RunManager.instance.levelCurrent = Host.Menu;
         CatsPlugin.ControlledSpawning.Value = false;
         CatsPlugin.SpawnCount.Value = 3;
         SetWeights(100, 60, 20, 50);
         Now = new DateTime(2026, 6, 15);
         UnityEngine.Random.InitState(7);
+    }
+
+    // A level the plug-in hasn't seen: names, skins and configs of the last one roll over.
+    public static void NextLevel()
+    {
+        RunManager.instance.levelCurrent = Host.Level("Level - " + Guid.NewGuid());
+        CatsPlugin.TrySendConfig();
     }
 
     public static void SetWeights(int common, int uncommon, int rare, int custom)
