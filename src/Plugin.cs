@@ -413,6 +413,7 @@ namespace Cats
                 if (renderers.Length == 0) continue;
                 foreach (Renderer r in renderers)
                     r.material = mv.variants[idx];
+                mv.currentVariant = idx;
 
                 // skins without _FresnelScale are taken out of ItemLight's mesh renderers
                 if (!mv.variants[idx].HasProperty("_FresnelScale"))

@@ -134,6 +134,7 @@ public class NamesSkinsTests : GameTest
 
         World.HandIn(CatsPlugin.AssignVariantsEvent, 1, $"{View(cat)}=1|{View(other)}=9");
         Assert.Same(skins.variants[1], body.sharedMaterial);
+        Assert.Equal(1, skins.currentVariant);                            // what the yarn string's particles follow
         Assert.Empty(cat.GetComponent<ItemLight>().meshRenderers);
         Assert.Same(before, other.GetComponentInChildren<MeshRenderer>().sharedMaterial);
         Assert.Equal(9, CatsPlugin.AssignedVariants[View(other)]);
