@@ -89,8 +89,7 @@ namespace BepInEx.Logging
         {
             string line = $"[{level,-7}:{SourceName,10}] {data}";
             History.Add(line);
-            // As the loader's default console, debug lines go only to History.
-            if (level != "Debug") Console.WriteLine(line);
+            Console.WriteLine(line);
         }
         public void LogDebug(object data) => Log("Debug", data);
         public void LogInfo(object data) => Log("Info", data);
