@@ -15,7 +15,7 @@ public class NamesSkinsTests : GameTest
     public void SinglePlayerNamesComeFromTheSettingsOrTheDefaultAndShowInThePrompt()
     {
         RunManager.instance.levelCurrent = World.NewLevel();
-        var calicos = Enumerable.Range(0, 8).Select(i => Cat("Calico", i)).ToList();
+        var calicos = Enumerable.Range(0, 12).Select(i => Cat("Calico", i)).ToList();
         Assert.Equal(new[] { "Kit", "Tom" }, calicos.Select(c => c.item.itemName).Distinct().OrderBy(n => n));
         Assert.Equal("", Cat("Black Cat").item.itemName);
         ItemAttributes bones = Cat("Skeleton Cat");
