@@ -118,12 +118,16 @@ namespace Photon.Pun
         {
             if (!InRoom) return false;
             ReceiverGroup to = options?.Receivers ?? ReceiverGroup.Others;
-            if (to != ReceiverGroup.MasterClient ? PlayerList.Length > 1 : !IsMasterClient)
+            if (OthersReceive(to == ReceiverGroup.MasterClient))
                 Outbox.Add(new Sent { Code = eventCode, Data = eventContent, To = to.ToString() });
             if (to == ReceiverGroup.All || to == ReceiverGroup.MasterClient && IsMasterClient)
                 HandIn(new EventData { Code = eventCode, CustomData = eventContent, Sender = LocalPlayer.ActorNumber });
             return true;
         }
+
+        // Whether a message leaves this player: to the master when that is someone else, else to
+        // everyone else in the room.
+        internal static bool OthersReceive(bool toMasterOnly) => toMasterOnly ? !IsMasterClient : PlayerList.Length > 1;
 
         // Through the game's prefab pool: an inactive copy, given view IDs, then activated.
         public static GameObject Instantiate(string prefabName, Vector3 position, Quaternion rotation)
@@ -151,7 +155,7 @@ namespace Photon.Pun
         public void RPC(string methodName, RpcTarget target, params object[] parameters)
         {
             bool local = target == RpcTarget.All || target == RpcTarget.MasterClient && PhotonNetwork.IsMasterClient;
-            if (target != RpcTarget.MasterClient ? PhotonNetwork.PlayerList.Length > 1 : !PhotonNetwork.IsMasterClient)
+            if (PhotonNetwork.OthersReceive(target == RpcTarget.MasterClient))
                 PhotonNetwork.Outbox.Add(new Sent { Method = methodName, ViewID = ViewID, Data = parameters, To = target.ToString() });
             if (!local) return;
             foreach (MonoBehaviour mb in gameObject.components.OfType<MonoBehaviour>().ToArray())
