@@ -381,7 +381,9 @@ namespace Cats
             List<PrefabRef> replicas  = new List<PrefabRef>();
             foreach (PrefabRef v in pool)
             {
-                // Prefabs are dereferenced here without a null check, unlike the pool filter.
+                // A cat whose prefab is null, which the pool filter keeps, has no rarity to bucket by
+                // and could not be spawned.
+                if (v.Prefab == null) continue;
                 switch (v.Prefab.GetComponent<CatRarity>().rarity)
                 {
                     case global::Cats.Rarity.Common: commons.Add(v); break;

@@ -24,7 +24,7 @@ namespace REPOLib.Modules
     {
         // The preset names each valuable asked for.
         private static readonly Dictionary<PrefabRef, List<string>> _valuablesToRegister = new Dictionary<PrefabRef, List<string>>();
-        private static readonly List<PrefabRef> _registered = new List<PrefabRef>();
+        internal static readonly List<PrefabRef> _registered = new List<PrefabRef>();
         public static IReadOnlyList<PrefabRef> RegisteredValuables => _registered;
 
         // What bundle loading does for a valuable: remember its presets, make it a network prefab

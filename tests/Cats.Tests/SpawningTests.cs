@@ -75,6 +75,15 @@ public class SpawningTests : GameTest
         World.SetWeights(0, 0, 1, 0);
         Host.Play(World.NewLevel("Level - Museum"), 3f);   // Siamese and Tuxedo only spawn here
         Assert.Equal(new[] { "Siamese(Clone)", "Tuxedo(Clone)" }, World.Cats().Select(c => c.name).OrderBy(n => n));
+
+        World.Fresh();
+        CatsPlugin.ControlledSpawning.Value = true;
+        Host.Volume(Vector3.zero, Volume.Small);
+        var noPrefab = new PrefabRef("Void Cat", "Valuables/Void Cat", null);   // the pool keeps a cat whose prefab is null
+        REPOLib.Modules.Valuables._registered.Add(noPrefab);
+        try { Host.Play(World.NewLevel(), 3f); }
+        finally { REPOLib.Modules.Valuables._registered.Remove(noPrefab); }
+        Assert.Single(World.Cats());
     }
 
     [Fact]
