@@ -77,4 +77,14 @@ public class ChargeGlow : MonoBehaviour
             if (m != null) m.SetColor(_emissionId, col);
         }
     }
+
+    // The copies made in Awake belong to this gun and are not freed with it.
+    private void OnDestroy()
+    {
+        if (_mats == null) return;
+        foreach (Material m in _mats)
+        {
+            if (m != null) Destroy(m);
+        }
+    }
 }
