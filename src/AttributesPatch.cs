@@ -56,8 +56,8 @@ namespace Cats
             // random pick from the configured list.
             if (view != null && CatsPlugin.AssignedNames.TryGetValue(view.ViewID, out var assigned))
                 __instance.item.itemName = assigned;
-            else if (CatsPlugin.DefaultNames.TryGetValue(type, out var reset))
-                __instance.item.itemName = reset;
+            else if (CatsPlugin.DefaultNames.TryGetValue(type, out var defaultName))
+                __instance.item.itemName = defaultName;
             else
             {
                 // The config value is a comma list; blanks are dropped, so "Tom, ,Kit" gives two

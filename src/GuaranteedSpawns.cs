@@ -78,7 +78,7 @@ namespace Cats
             // on them.
             SpawnPatch.FilterVolumes(volumesByType, natural, null);
 
-            bool shows = false;
+            bool catPlaced = false;
             foreach (var pair in eligible)
             {
                 var prefab = pair.Item1;
@@ -118,10 +118,10 @@ namespace Cats
                 if (placed > 0)
                 {
                     CatsPlugin.Log.LogInfo($"[Cats] guaranteed spawn: {prefab.PrefabName} x{placed} (had {have}, min {hs.minimumCount})");
-                    if (CatsPlugin.CatPrefabNames.Contains(prefab.PrefabName)) shows = true;
+                    if (CatsPlugin.CatPrefabNames.Contains(prefab.PrefabName)) catPlaced = true;
                 }
             }
-            return shows;
+            return catPlaced;
         }
 
         /// <summary>

@@ -23,19 +23,19 @@ namespace Cats
             var added = 0;
             // Both loops iterate over copies because entries are removed from the dictionary and
             // its lists inside them.
-            foreach (var preset in LatePresetPatch.Waiting.ToList())
+            foreach (var entry in LatePresetPatch.Waiting.ToList())
             {
-                foreach (var name in preset.Value.ToList())
-                    if (ValuablePresets.AllValuablePresets.TryGetValue(name, out var pv))
+                foreach (var name in entry.Value.ToList())
+                    if (ValuablePresets.AllValuablePresets.TryGetValue(name, out var preset))
                     {
-                        if ((bool)_add.Invoke(null, [pv, preset.Key]))
+                        if ((bool)_add.Invoke(null, [preset, entry.Key]))
                             added++;
                         // A name is dropped once found, whether or not the add succeeded; names
                         // not yet known stay queued for a later registration.
-                        preset.Value.Remove(name);
+                        entry.Value.Remove(name);
                     }
-                // A preset whose names have all been resolved leaves the queue.
-                if (preset.Value.Count == 0) LatePresetPatch.Waiting.Remove(preset.Key);
+                // A valuable whose preset names have all been resolved leaves the queue.
+                if (entry.Value.Count == 0) LatePresetPatch.Waiting.Remove(entry.Key);
             }
             if (added > 0) CatsPlugin.Log.LogInfo($"[Cats] added {added} valuables to presets that registered late");
         }

@@ -38,7 +38,7 @@ namespace Cats
 
         // Prefabs that aren't valuables but still need to be registered as network prefabs.
         internal static readonly string[] _extraNetworkPrefabNames = { "Cat Staff Fight Cloud", "Blue Orb Impact" };
-        private static bool _fightCloudRegistered;
+        private static bool _extraNetworkPrefabsRegistered;
 
         // Filled in BakeItemAttributesIntoCatPrefabs(), used to recognise cats by name
         internal static readonly HashSet<string> CatPrefabNames = new HashSet<string>();
@@ -122,7 +122,7 @@ namespace Cats
             BakeItemAttributesIntoCatPrefabs();
         }
 
-        private static void RegisterFightCloudPrefab()
+        private static void RegisterExtraNetworkPrefabs()
         {
             foreach (string name in _extraNetworkPrefabNames)
                 RegisterNetworkPrefabByName(name);
@@ -211,10 +211,10 @@ namespace Cats
 
             // The extra network prefabs are registered once, and only after at least one cat has
             // been baked.
-            if (!_fightCloudRegistered && CatPrefabNames.Count > 0)
+            if (!_extraNetworkPrefabsRegistered && CatPrefabNames.Count > 0)
             {
-                _fightCloudRegistered = true;
-                RegisterFightCloudPrefab();
+                _extraNetworkPrefabsRegistered = true;
+                RegisterExtraNetworkPrefabs();
             }
         }
 

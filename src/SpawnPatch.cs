@@ -378,7 +378,7 @@ namespace Cats
             List<PrefabRef> commons   = new List<PrefabRef>();
             List<PrefabRef> uncommons = new List<PrefabRef>();
             List<PrefabRef> rares     = new List<PrefabRef>();
-            List<PrefabRef> replicas  = new List<PrefabRef>();
+            List<PrefabRef> customs   = new List<PrefabRef>();
             foreach (PrefabRef v in pool)
             {
                 // A cat whose prefab is null, which the pool filter keeps, has no rarity to bucket by
@@ -389,7 +389,7 @@ namespace Cats
                     case global::Cats.Rarity.Common: commons.Add(v); break;
                     case global::Cats.Rarity.Uncommon: uncommons.Add(v); break;
                     case global::Cats.Rarity.Rare: rares.Add(v); break;
-                    case global::Cats.Rarity.Custom: replicas.Add(v); break;
+                    case global::Cats.Rarity.Custom: customs.Add(v); break;
                 }
             }
 
@@ -418,7 +418,7 @@ namespace Cats
                 List<PrefabRef> bucket = chosen == Rarity.Rare ? rares
                     : chosen == Rarity.Uncommon ? uncommons
                     : chosen == Rarity.Common ? commons
-                    : replicas;
+                    : customs;
 
                 if (bucket.Count == 0)
                 {
