@@ -137,8 +137,8 @@ namespace Cats
             = AccessTools.FieldRefAccess<PostProcessing, bool>("vignetteOverrideActive");
         private static readonly AccessTools.FieldRef<PostProcessing, float> _vigTimerField
             = AccessTools.FieldRefAccess<PostProcessing, float>("vignetteOverrideTimer");
-        private static readonly AccessTools.FieldRef<PostProcessing, UnityEngine.Color> _vigColorField
-            = AccessTools.FieldRefAccess<PostProcessing, UnityEngine.Color>("vignetteOverrideColor");
+        private static readonly AccessTools.FieldRef<PostProcessing, Color> _vigColorField
+            = AccessTools.FieldRefAccess<PostProcessing, Color>("vignetteOverrideColor");
         private static readonly AccessTools.FieldRef<PostProcessing, float> _vigIntensityField
             = AccessTools.FieldRefAccess<PostProcessing, float>("vignetteOverrideIntensity");
         private static readonly AccessTools.FieldRef<PostProcessing, float> _vigSmoothnessField
@@ -149,8 +149,8 @@ namespace Cats
             = AccessTools.FieldRefAccess<PostProcessing, float>("vignetteOverrideSpeedIn");
         private static readonly AccessTools.FieldRef<PostProcessing, float> _vigSpeedOutField
             = AccessTools.FieldRefAccess<PostProcessing, float>("vignetteOverrideSpeedOut");
-        private static readonly AccessTools.FieldRef<PlayerController, UnityEngine.Vector3> _joltImpulseField
-            = AccessTools.FieldRefAccess<PlayerController, UnityEngine.Vector3>("VelocityImpulse");
+        private static readonly AccessTools.FieldRef<PlayerController, Vector3> _joltImpulseField
+            = AccessTools.FieldRefAccess<PlayerController, Vector3>("VelocityImpulse");
 
         internal static BananipEffects ActiveFx;
         private static PhysGrabObject _lastGrabbed;

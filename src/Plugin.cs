@@ -67,7 +67,7 @@ namespace Cats
         private void Awake()
         {
             Instance = this;
-            Log = base.Logger;
+            Log = Logger;
 
             ControlledSpawning = Config.Bind("Controlled Spawning", "Controlled Spawning", false,
                 "Take over spawning. On = Control spawning using count/weight settings below; Off = let the game spawn cats normally.");
@@ -270,7 +270,7 @@ namespace Cats
             return pick;
         }
 
-        internal System.Collections.IEnumerator AssignCatNames()
+        internal IEnumerator AssignCatNames()
         {
             // Runs on the host. Cats spawned in the same frame as the call would otherwise be
             // missed by FindObjectsOfType below.
@@ -531,7 +531,7 @@ namespace Cats
     [HarmonyPatch(typeof(REPOLib.Modules.Valuables), "RegisterValuableWithGame")]
     internal static class LatePresetPatch
     {
-        private static readonly System.Reflection.FieldInfo _toRegister = AccessTools.Field(typeof(REPOLib.Modules.Valuables), "_valuablesToRegister");
+        private static readonly FieldInfo _toRegister = AccessTools.Field(typeof(REPOLib.Modules.Valuables), "_valuablesToRegister");
         internal static readonly Dictionary<PrefabRef, List<string>> Waiting = new Dictionary<PrefabRef, List<string>>();
 
         [HarmonyPrefix]

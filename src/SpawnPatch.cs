@@ -38,7 +38,7 @@ namespace Cats
             catch (Exception e) { CatsPlugin.Log.LogError($"[Cats] SpawnPatch failed: {e}"); }
         }
 
-        private static void PostfixBody(ValuableDirector __instance)
+        private static void PostfixBody(ValuableDirector director)
         {
             // Only the host decides spawns, because clients receive the networked objects.
             if (!SemiFunc.IsMasterClientOrSingleplayer()) return;
@@ -72,7 +72,7 @@ namespace Cats
             }
             CatsPlugin.Log.LogDebug($"[Cats] captured {volumesByType.Values.Sum(l => l.Count)} volumes across {volumesByType.Count} types");
 
-            __instance.StartCoroutine(LevelSpawnFlow(__instance, volumesByType, CatsPlugin.ControlledSpawning.Value));
+            director.StartCoroutine(LevelSpawnFlow(director, volumesByType, CatsPlugin.ControlledSpawning.Value));
         }
 
         // Owns the whole "after the level/map settles" routine for this run:
@@ -207,12 +207,11 @@ namespace Cats
                     {
                         return false;
                     }
-                    Vector3 adjustedForSpawn = v.Item1;
                     // The volume's position sits at the bottom-back of its box, so the centre is
                     // moved half the depth forward and half the height up in the volume's own
                     // rotation, plus 0.01 so the floor it rests on is not counted. For a Small
                     // volume with no rotation that is about (0, 0.26, 0.25) from the spot.
-                    Vector3 geoCenter = adjustedForSpawn
+                    Vector3 geoCenter = v.Item1
                         + v.Item2 * Vector3.forward * (size.z / 2f)
                         + v.Item2 * Vector3.up * (size.y / 2f)
                         + Vector3.up * 0.01f;
@@ -386,10 +385,10 @@ namespace Cats
                 if (v.Prefab == null) continue;
                 switch (v.Prefab.GetComponent<CatRarity>().rarity)
                 {
-                    case global::Cats.Rarity.Common: commons.Add(v); break;
-                    case global::Cats.Rarity.Uncommon: uncommons.Add(v); break;
-                    case global::Cats.Rarity.Rare: rares.Add(v); break;
-                    case global::Cats.Rarity.Custom: customs.Add(v); break;
+                    case Rarity.Common: commons.Add(v); break;
+                    case Rarity.Uncommon: uncommons.Add(v); break;
+                    case Rarity.Rare: rares.Add(v); break;
+                    case Rarity.Custom: customs.Add(v); break;
                 }
             }
 
