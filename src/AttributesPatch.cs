@@ -107,7 +107,7 @@ namespace Cats
             {
                 variants.currentVariant = v;
                 // The cache file name is the lowercase prefab name with "(Clone)" removed plus "#"
-                // and the variant, e.g. "cat(clone)" variant 2 becomes "cat#2".
+                // and the variant, e.g. "Cat(Clone)" variant 2 becomes "cat#2".
                 var iconName = __instance.gameObject.name.Replace("(Clone)", "").ToLowerInvariant() + "#" + v;
                 var iconPath = Path.Combine(persistentDataPath, "Cache", "Icons", "Items", iconName + ".png");
                 // Deleting the cached file forces a fresh icon for this variant instead of one

@@ -78,7 +78,7 @@ public class ChargeGlow : MonoBehaviour
         }
     }
 
-    // The copies made in Awake belong to this gun and are not freed with it.
+    // The copies made in Awake belong to this gun alone, so they go with it.
     private void OnDestroy()
     {
         if (_mats == null) return;
